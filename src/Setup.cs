@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using System.Reflection;
-using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Win32;
 
 internal static class Setup
