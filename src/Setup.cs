@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
 internal static class Setup
@@ -92,7 +93,7 @@ internal static class Setup
         var processJson = File.ReadAllText(processPath);
         // Takes the first "pid" number in process.json by regex. If there is no match or the
         // digits overflow int, the check is skipped and the install goes ahead.
-        var match = System.Text.RegularExpressions.Regex.Match(processJson, "\\\"pid\\\"\\s*:\\s*(\\d+)");
+        var match = Regex.Match(processJson, "\"pid\"\\s*:\\s*(\\d+)");
         if (!match.Success) return;
         int processId;
         if (!int.TryParse(match.Groups[1].Value, out processId)) return;
